@@ -605,7 +605,7 @@ namespace Camera.Canon
                 }
             }
                     
-            return attemptCounter != 0;
+            return attemptCounter >= 0;
         }
 
         /// <summary>
