@@ -97,13 +97,14 @@ public class ServerTests
         using (var board = Ready())
         {
             var updates = new List<string>();
-            ViBoxHardwareDll.SensorCallback callback = (value, state) => updates.Add(value + "=" + state);
-            Assert.Equal(1u, board.SubscribeToSensorUpdate(callback));
+            Assert.Equal(1u, board.SubscribeToSensorUpdate((value, state) => updates.Add(value + "=" + state)));
+            // The board must keep the callback alive while the driver holds it.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             board.SetLampState(2, true);
             board.MovePath(new[] { 0 }, new[] { 1.0, 2.0 });
             board.StopScan();
             Assert.Equal(new[] { "2=True", "100=True", "100=False" }, updates);
-            GC.KeepAlive(callback);
         }
     }
 

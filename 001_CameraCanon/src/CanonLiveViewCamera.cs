@@ -1072,10 +1072,10 @@ namespace Camera.Canon
 
                 // One tile spans 1200, but several tiles span 1140 each. If the shifted crop no
                 // longer fits, one more column or row is added.
-                if (w - x < CropRect.Width)
+                if (w - x < rect.Width)
                     size.Width += 1;
 
-                if (h - y < CropRect.Height)
+                if (h - y < rect.Height)
                     size.Height += 1;
             }
 
@@ -1088,7 +1088,7 @@ namespace Camera.Canon
                 offset = new Point(x, 0);
 
                 int w = Math.Abs(size.Width - 1) < 1 ? 1344 : (int)size.Width * 1344;
-                if (w - x < CropRect.Width)
+                if (w - x < rect.Width)
                     size.Width += 1;
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ServiceModel;
 using System.Runtime.InteropServices;
 using HardwareInterop;
@@ -24,6 +25,8 @@ namespace ViBoxHardwareServer
     public class ViBoxHardware : IGimbalHardware, IDisposable
     {
         private bool disposedValue = false; // To detect redundant calls
+        // The driver keeps only function pointers, so the delegates stay referenced here.
+        private readonly List<ViBoxHardwareDll.SensorCallback> sensorCallbacks = new List<ViBoxHardwareDll.SensorCallback>();
         public bool InitHardware(string path)
         {
             Console.WriteLine("InitHardware " + path + "\n");
@@ -63,6 +66,7 @@ namespace ViBoxHardwareServer
 
         public uint SubscribeToSensorUpdate(ViBoxHardwareDll.SensorCallback sensorCallback)
         {
+            sensorCallbacks.Add(sensorCallback);
             return ViBoxHardwareDll.SubscribeToSensorUpdate(sensorCallback);
         }
 
