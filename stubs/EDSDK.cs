@@ -1,6 +1,6 @@
 // Stand-in for Canon's EDSDK, which drives a camera over USB through its native library. No
 // registry serves it and the camera is a device, so this drives none: it simulates one attached
-// camera. It is written from the calls that 001_CameraCanon makes, with only the members they use;
+// camera. It is written from the calls that CameraCanon makes, with only the members they use;
 // its numbers are its own. Tests and examples set and read the simulated camera through StandIn.
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for ViBoxHardware.dll, the gimbal board's driver. It is no driver: it drives no board and
  * only keeps the state it is given, refusing what the board could not do. Entry points are those
- * that ViBoxHardwareDll in 003_ViBoxHardwareServer/src/Server.cs declares.
+ * that ViBoxHardwareDll in ViBoxHardwareServer/src/Server.cs declares.
  */
 #include <stdbool.h>
 #include <stdint.h>
