@@ -165,7 +165,7 @@ namespace Camera.Canon
             }
 
             // The value is sent as a 4-byte uint.
-            err = EDSDK.EdsSetPropertyData(Camera, EDSDK.PropID.Evf_OutputDevice, 0, 4, (object)liveViewState);
+            err = EDSDK.EdsSetPropertyData(Camera, EDSDK.PropID.Evf_OutputDevice, 0, 4, liveViewState);
             if (err != 0)
                 return false;
 
@@ -207,7 +207,7 @@ namespace Camera.Canon
         /// The first byte read goes into the high half, so on a little-endian host this yields the
         /// big-endian value JPEG stores. At end of stream ReadByte gives -1, which becomes 0xFF.
         /// </summary>
-        private static Int16 ReadLittleEndianInt16(Stream fs)
+        private static Int16 ReadBigEndianInt16(Stream fs)
         {
             byte[] bytes = new byte[2];
             for (int i = 0; i < 2; i++)
@@ -233,15 +233,15 @@ namespace Camera.Canon
             while (fs.ReadByte() == 0xff)
             {
                 int marker = fs.ReadByte();
-                short chunkLength = ReadLittleEndianInt16(fs);
+                short chunkLength = ReadBigEndianInt16(fs);
 
                 if (marker == 0xc0)
                 {
                     // Skips the sample-precision byte. Height comes before width.
                     fs.ReadByte();
 
-                    int height = ReadLittleEndianInt16(fs);
-                    int width = ReadLittleEndianInt16(fs);
+                    int height = ReadBigEndianInt16(fs);
+                    int width = ReadBigEndianInt16(fs);
                     return new Size(width, height);
                 }
 
@@ -293,9 +293,9 @@ namespace Camera.Canon
                     int cnt = 0;
                     // Some cameras (100D for example) respond with EDS_ERR_OBJECT_NOTREADY.
                     // just in that case we're trying to resend request after some time
-                    const uint EDAF_Err_Object_NotReady = 41218; // 0x0000A102
+                    const uint EDS_ERR_OBJECT_NOTREADY = 41218; // 0x0000A102
                     // Up to ten retries, 10 ms apart.
-                    while (err == EDAF_Err_Object_NotReady && cnt++ < 10)
+                    while (err == EDS_ERR_OBJECT_NOTREADY && cnt++ < 10)
                     {
                         err = EDSDK.EdsDownloadEvfImage(Camera, evfImage.Ref);
                         Thread.Sleep(10);
@@ -321,7 +321,7 @@ namespace Camera.Canon
                         {
                             // Any focus point with one of the low four justFocus bits set ends
                             // autofocus. The event may fire once per such point.
-                            if (((uint)(focusInfo.focusPoint[focusPoint].justFocus) & 15) != 0)
+                            if ((focusInfo.focusPoint[focusPoint].justFocus & 15) != 0)
                             {
                                 // stop autofocus
                                 EDSDK.EdsSendCommand(Camera, EDSDK.CameraCommand.DoEvfAf, 0);
@@ -340,7 +340,7 @@ namespace Camera.Canon
                         if (!CanonCameraHelper.GetPropertyValue(evfImage.Ref, EDSDK.PropID.Evf_Zoom, out zoom))
                             return false;
 
-                        if (zoom != 5u)
+                        if (zoom != LiveViewZoomRatio.x5)
                             return false;
                     }
 
@@ -934,16 +934,16 @@ namespace Camera.Canon
                     // Centres a 3x3 grid of zoom rects on the view, e.g. width 6000 and rect width
                     // 1200 give 3000 - 1800 = 1200, covering 1200 to 4800. The move below puts the
                     // first area in view, because MakeLiveViewShot uses the current frame for it.
-                    _startX = (int)((_liveViewVirtualSize.Value.Width / 2.0) - (3 * _liveViewZoomRectPos.Value.Width / 2.0));
-                    _startY = (int)((_liveViewVirtualSize.Value.Height / 2.0) - (3 * _liveViewZoomRectPos.Value.Height / 2.0));
+                    _startX = (int)((_liveViewVirtualSize.Value.Width / 2.0) - (PREVIEW_LV_WIDTH * _liveViewZoomRectPos.Value.Width / 2.0));
+                    _startY = (int)((_liveViewVirtualSize.Value.Height / 2.0) - (PREVIEW_LV_HEIGHT * _liveViewZoomRectPos.Value.Height / 2.0));
                     if (Is750)
                     {
                         _startX = 1260;
                         _startY = 760;
                     }
 
-                    _lvWidth = 3;
-                    _lvHeight = 3;
+                    _lvWidth = PREVIEW_LV_WIDTH;
+                    _lvHeight = PREVIEW_LV_HEIGHT;
                     if (!MoveAndCheckLVZoom(_startX, _startY))
                         return false;
                 }
@@ -1013,13 +1013,13 @@ namespace Camera.Canon
 
             // Ceiling division gives the number of zoom rects needed to cover the crop, e.g. width
             // 2500 with a 1200 rect gives 3.
-            size.Width = (int)(((double)rect.Width + _liveViewZoomRectPos.Value.Width - 1) / (double)_liveViewZoomRectPos.Value.Width);
-            size.Height = (int)(((double)rect.Height + _liveViewZoomRectPos.Value.Height - 1) / (double)_liveViewZoomRectPos.Value.Height);
+            size.Width = (int)((rect.Width + _liveViewZoomRectPos.Value.Width - 1) / _liveViewZoomRectPos.Value.Width);
+            size.Height = (int)((rect.Height + _liveViewZoomRectPos.Value.Height - 1) / _liveViewZoomRectPos.Value.Height);
 
             if (Is750)
             {
-                size.Width = (int)(((double)rect.Width + 1140 - 1) / (double)1140);
-                size.Height = (int)(((double)rect.Height + 756 - 1) / (double)756);
+                size.Width = (int)(((double)rect.Width + 1140 - 1) / 1140);
+                size.Height = (int)(((double)rect.Height + 756 - 1) / 756);
             }
 
             //left-top
@@ -1032,13 +1032,13 @@ namespace Camera.Canon
             {
                 if (!Is750)
                 {
-                    startPoint.X = (int)(3 * _liveViewZoomRectPos.Value.Width - right - 1);
-                    startPoint.Y = (int)(3 * _liveViewZoomRectPos.Value.Height - bottom - 1);
+                    startPoint.X = (int)(PREVIEW_LV_WIDTH * _liveViewZoomRectPos.Value.Width - right - 1);
+                    startPoint.Y = (int)(PREVIEW_LV_HEIGHT * _liveViewZoomRectPos.Value.Height - bottom - 1);
                 }
                 else
                 {
-                    startPoint.X = (int)1260 + (3420 - right - 1);
-                    startPoint.Y = (int)760 + (2268 - bottom - 1);
+                    startPoint.X = 1260 + (3420 - right - 1);
+                    startPoint.Y = 760 + (2268 - bottom - 1);
                 }
             }
 
@@ -1046,8 +1046,8 @@ namespace Camera.Canon
             // is added here.
             if (!Is750)
             {
-                startPoint.X += (int)((_liveViewVirtualSize.Value.Width / 2.0) - (3 * _liveViewZoomRectPos.Value.Width / 2.0));
-                startPoint.Y += (int)((_liveViewVirtualSize.Value.Height / 2.0) - (3 * _liveViewZoomRectPos.Value.Height / 2.0));
+                startPoint.X += (int)((_liveViewVirtualSize.Value.Width / 2.0) - (PREVIEW_LV_WIDTH * _liveViewZoomRectPos.Value.Width / 2.0));
+                startPoint.Y += (int)((_liveViewVirtualSize.Value.Height / 2.0) - (PREVIEW_LV_HEIGHT * _liveViewZoomRectPos.Value.Height / 2.0));
             }
             else
             {
