@@ -85,9 +85,8 @@ namespace Camera.Canon
       }
 
       // Магия Canon
-      var advanced = CANON_ADVANCED_MODE_VALUE;
       if (EDSDK.EdsSetPropertyData(cameraRef.Ref, CANON_ADVANCED_MODE_PROPERTY,
-        CANON_ADVANCED_MODE_PARAMETER, sizeof(uint), advanced) != EDSDK.EDS_ERR_OK)
+        CANON_ADVANCED_MODE_PARAMETER, sizeof(uint), CANON_ADVANCED_MODE_VALUE) != EDSDK.EDS_ERR_OK)
       {
         Trace.TraceError("Can't start canon magic");
         return false;
@@ -101,9 +100,8 @@ namespace Camera.Canon
     private static bool SetSaveDevice(CanonRef cameraRef)
     {
       // Чтобы отдавал снимки на комп
-      var savePC = SAVE_TO_PC_VALUE;
       if (EDSDK.EdsSetPropertyData(cameraRef.Ref, SAVE_TO_PC_PROPERTY,
-        SAVE_TO_PC_PARAMETER, sizeof(uint), savePC) != EDSDK.EDS_ERR_OK)
+        SAVE_TO_PC_PARAMETER, sizeof(uint), SAVE_TO_PC_VALUE) != EDSDK.EDS_ERR_OK)
       {
         Trace.TraceError("Can't set PC as save host");
         return false;
